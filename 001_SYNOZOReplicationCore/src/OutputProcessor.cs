@@ -10,8 +10,8 @@ namespace SYNOZO.Replication.Core
     using System.Threading;
     using ICSharpCode.SharpZipLib.Zip;
     using SYNOZO.Replication.Configuration;
-    using SYNOZO.Replication.Netty.Chunk;
-    using SYNOZO.Replication.Netty.Delegate;
+    using Netty.Chunk;
+    using Netty.Delegate;
     using SYNOZO.Replication.Repository;
     using SYNOZO.Replication.Resource;
     using SYNOZO.Replication.Utility;

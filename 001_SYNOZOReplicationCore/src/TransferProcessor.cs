@@ -8,13 +8,14 @@ using System.IO.Compression;
 using System.Threading;
 using SYNOZO.Replication.Configuration;
 using SYNOZO.Replication.Manual.Common;
-using SYNOZO.Replication.Netty;
-using SYNOZO.Replication.Netty.Chunk;
-using SYNOZO.Replication.Netty.Delegate;
+using Netty;
+using Netty.Chunk;
+using Netty.Delegate;
 using SYNOZO.Replication.Repository;
 using SYNOZO.Replication.Resource;
 using SYNOZO.Replication.Utility;
 using ICSharpCode.SharpZipLib.Zip;
+using ZipFile = ICSharpCode.SharpZipLib.Zip.ZipFile;
 using SYNOZO.Replication.Resource.Model;
 
 

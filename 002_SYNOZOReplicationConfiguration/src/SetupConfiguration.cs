@@ -110,6 +110,11 @@ namespace SYNOZO.Replication.Configuration
             return string.Format("Data Source={0},1433;Initial Catalog={1};Integrated Security=False;User ID={2};Password={3};Connect Timeout=15;Encrypt=False;TrustServerCertificate=False", Address, dbName, UserName, Password);
         }
 
+        public static string CreateConnection(Int32 authType)
+        {
+            return CreateConnection(authType, null, null, null);
+        }
+
         /// <summary>
         /// Static so settings can be tested before a SetupConfiguration is filled; any non-zero
         /// authType means SQL login.

@@ -135,6 +135,7 @@ namespace SYNOZO.Replication.Repository
                     conn.Open();
                     SqlCommand command = conn.CreateCommand();
                     command.CommandText = sql;
+                    command.Parameters.AddWithValue("@name", name);
                     SqlDataAdapter sda = new SqlDataAdapter(command);
                     DataTable data = new DataTable();
                     sda.Fill(data);

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Net;
 using System.Security.Cryptography;
 using Netty.Delegate;
-using System.Runtime.Remoting.Messaging;
 
 namespace Netty.Chunk
 {

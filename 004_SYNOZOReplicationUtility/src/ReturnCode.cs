@@ -1,0 +1,10 @@
+namespace SYNOZO.Replication.Utility
+{
+    /// <summary>
+    /// 返回码
+    /// </summary>
+    public enum ReturnCode
+    {
+        UNDEFINED,
+    }
+}

@@ -1,0 +1,9 @@
+namespace SYNOZO.Replication
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+        }
+    }
+}
