@@ -94,8 +94,8 @@ namespace Netty.Chunk
                     this.WriteFile(tempFileCfg, chunk, channel);
 				}
                 
-				//完成读取的条件是:读取完毕并且为最后一块
-				if (chunk.ChunkIndex + 1 == chunk.ChunkCount)
+				//完成读取的条件是:数据块读取完毕并且为最后一块
+				if (chunk.Flag == 1 && chunk.ChunkIndex + 1 == chunk.ChunkCount)
 				{
 					this.OnChuckComplete(chunk, tempFileCfg, tempPath, channel);
 				}

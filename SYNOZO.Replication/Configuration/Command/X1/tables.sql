@@ -1,0 +1,1 @@
+select name from sysobjects where xtype='U'

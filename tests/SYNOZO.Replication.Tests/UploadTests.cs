@@ -1,0 +1,82 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using Netty.Chunk;
+using SYNOZO.Replication.Core;
+using Xunit;
+
+namespace SYNOZO.Replication.Tests
+{
+    public class UploadTests
+    {
+        private static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
+
+        [Theory]
+        [InlineData(1000)]
+        [InlineData(20000)]
+        public void ChunkServerReceivesTheFileByteEqual(int size)
+        {
+            string host = UploadServer.Start();
+            byte[] data = new byte[size];
+            new Random(size).NextBytes(data);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bin");
+            File.WriteAllBytes(file, data);
+
+            new ChunkClient().Send(new UserToken(file, host));
+
+            string received = UploadServer.WaitFor(name => name == Path.GetFileName(file));
+            Assert.Equal(data, File.ReadAllBytes(received));
+        }
+
+        [Fact]
+        public void ManualUploadSendsTheDeflatedFileUnderItsHash()
+        {
+            UploadServer.Start();
+            UploadServer.SaveSettings("X1", 1, "Shop");
+            byte[] data = new byte[30000];
+            new Random(7).NextBytes(data);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bak");
+            File.WriteAllBytes(file, data);
+            string hash = null;
+            TransferProcessor.Instance.CompressedFileHashHandler = h => hash = h;
+
+            TransferProcessor.Instance.ManualUpload(file);
+
+            string received = UploadServer.WaitFor(name => name == hash + ".full.up");
+            Assert.Equal(data, UploadServer.Inflate(received));
+        }
+
+        [Fact]
+        public void LocalModeCyExportsTheSqliteFileAndUploadsTheZip()
+        {
+            UploadServer.Start();
+            UploadServer.SaveSettings("CY", 0, "Shop");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
+            using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + file))
+            {
+                conn.Open();
+                new SQLiteCommand("create table goods(id int); create table customer(name text);", conn).ExecuteNonQuery();
+            }
+
+            TransferProcessor.Instance.BeginManualUploadByLocalMode(file);
+
+            string received = UploadServer.WaitFor(name => name.Contains("_ERPCY") && name.EndsWith(".zip"));
+            Assert.Equal(new[] { "name", "goods", "customer" }, UploadServer.ReadZip(received)["tables.csv"]);
+        }
+
+        [Fact]
+        public void SendUploadsTheZipsLeftInZipFolderAndRemovesThem()
+        {
+            UploadServer.Start();
+            UploadServer.SaveSettings("X1", 1, "Shop");
+            Directory.CreateDirectory(Path.Combine(Base, "ZIP"));
+            string zip = Path.Combine(Base, "ZIP", Guid.NewGuid().ToString("N") + "_Shop.zip");
+            File.WriteAllBytes(zip, new byte[5000]);
+
+            OutputProcessor.Instance.XcUpload();
+
+            UploadServer.WaitFor(name => name == Path.GetFileName(zip));
+            UploadServer.WaitUntil(() => !File.Exists(zip));
+        }
+    }
+}
