@@ -71,12 +71,12 @@ namespace SYNOZO.Replication.Tests
             }
         }
 
-        public static void SaveSettings(string version, int authType, string database)
+        public static void SaveSettings(string version, int authType, string database, string password = "pw")
         {
             XmlConfigurationMapper.Set(new SetupConfiguration
             {
                 Company = "c", Mobile = "m", AuthType = authType, Address = "127.0.0.1", UserName = "sa",
-                Password = "pw", Database = database, Version = version, ProcessType = 0
+                Password = password, Database = database, Version = version, ProcessType = 0
             });
         }
 
