@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using SYNOZO.Replication.Configuration;
 using SYNOZO.Replication.Core;
 using SYNOZO.Replication.Repository;
@@ -63,6 +64,43 @@ namespace SYNOZO.Replication.Tests
                 Assert.Equal(new[] { "items", "moves" }, tables);
             }
             UploadServer.WaitUntil(() => !string.IsNullOrEmpty(XmlConfigurationMapper.Get<SetupConfiguration>().OptionTime));
+        }
+
+        [Fact]
+        public void BackupAfterTheIntervalTakesADifferentialBackup()
+        {
+            SqlServerStandIn.CreateDatabase("Ledger", "entries");
+            UploadServer.Start();
+            UploadServer.SaveSettings("X1", 1, "Ledger", SqlServerStandIn.Password);
+            SetupConfiguration config = XmlConfigurationMapper.Get<SetupConfiguration>();
+            config.OptionTime = new DateTime(2026, 1, 15, 10, 0, 0).ToString();
+            XmlConfigurationMapper.Set(config);
+            string hash = null;
+            TransferProcessor.Instance.CompressedFileHashHandler = h => hash = h;
+
+            TransferProcessor.Instance.Backup(false);
+
+            UploadServer.WaitFor(name => hash != null && name == hash + ".addition.up");
+        }
+
+        [Fact]
+        public void ExportWaitsForTheInterval()
+        {
+            UploadServer.SaveSettings("X1", 1, "Shop", SqlServerStandIn.Password);
+            SetupConfiguration config = XmlConfigurationMapper.Get<SetupConfiguration>();
+            config.OptionTime = DateTime.Now.ToString();
+            XmlConfigurationMapper.Set(config);
+            int failures = 0;
+            using (ManualResetEventSlim complete = new ManualResetEventSlim())
+            {
+                OutputProcessor.Instance.NotifyFail = (sender, e) => Interlocked.Increment(ref failures);
+                OutputProcessor.Instance.NotifyComplete = (sender, e) => complete.Set();
+
+                OutputProcessor.Instance.BackupTask(false);
+
+                Assert.True(complete.IsSet);
+            }
+            Assert.Equal(1, failures);
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Netty.Chunk;
 using SYNOZO.Replication.Configuration;
+using SYNOZO.Replication.Core;
 using SYNOZO.Replication.Utility;
 
 namespace SYNOZO.Replication.Tests
@@ -107,6 +108,21 @@ namespace SYNOZO.Replication.Tests
                 }
             }
             return entries;
+        }
+
+        /// <summary>The NotifyFail texts that TransferProcessor raises while the job runs on this thread.</summary>
+        public static List<string> Failures(Action job)
+        {
+            List<string> failures = new List<string>();
+            TransferProcessor.Instance.NotifyFail = (sender, e) =>
+            {
+                lock (failures)
+                {
+                    failures.Add(sender as string);
+                }
+            };
+            job();
+            return failures;
         }
 
         public static void WaitUntil(Func<bool> condition)

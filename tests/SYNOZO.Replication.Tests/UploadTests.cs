@@ -1,6 +1,7 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using Netty.Chunk;
 using SYNOZO.Replication.Core;
 using Xunit;
@@ -26,6 +27,33 @@ namespace SYNOZO.Replication.Tests
 
             string received = UploadServer.WaitFor(name => name == Path.GetFileName(file));
             Assert.Equal(data, File.ReadAllBytes(received));
+        }
+
+        [Fact]
+        public void ChunkServerResumesFromTheChunkIndexInItsCfg()
+        {
+            string host = UploadServer.Start();
+            byte[] data = new byte[4 * 4096 + 100];
+            new Random(3).NextBytes(data);
+            string name = Guid.NewGuid().ToString("N");
+            string file = Path.Combine(Path.GetTempPath(), name + ".bin");
+            File.WriteAllBytes(file, data);
+            // An earlier transfer got two chunks in (marked 0xAA here) before it broke off.
+            byte[] partial = new byte[data.Length];
+            for (int i = 0; i < 2 * 4096; i++)
+            {
+                partial[i] = 0xAA;
+            }
+            Directory.CreateDirectory(Path.Combine(Base, "upload"));
+            File.WriteAllBytes(Path.Combine(Base, "upload", name + ".bin"), partial);
+            File.WriteAllText(Path.Combine(Base, "upload", name + ".cfg"), "2");
+
+            new ChunkClient().Send(new UserToken(file, host));
+
+            byte[] received = File.ReadAllBytes(UploadServer.WaitFor(n => n == name + ".bin"));
+            Assert.Equal(partial.Take(2 * 4096), received.Take(2 * 4096));
+            Assert.Equal(data.Skip(2 * 4096), received.Skip(2 * 4096));
+            Assert.False(File.Exists(Path.Combine(Base, "upload", name + ".cfg")));
         }
 
         [Fact]
@@ -62,6 +90,16 @@ namespace SYNOZO.Replication.Tests
 
             string received = UploadServer.WaitFor(name => name.Contains("_ERPCY") && name.EndsWith(".zip"));
             Assert.Equal(new[] { "name", "goods", "customer" }, UploadServer.ReadZip(received)["tables.csv"]);
+        }
+
+        [Fact]
+        public void LocalModeCyRefusesAFileThatIsNoSqliteDatabase()
+        {
+            UploadServer.SaveSettings("CY", 0, "Shop");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
+            File.WriteAllText(file, "no database here, just text that fills the first page of the file");
+
+            Assert.Equal(new[] { "SQLite数据库连接失败，请检查数据库文件是否可供连接！" }, UploadServer.Failures(() => TransferProcessor.Instance.ManualUploadByLocalModeTask(file)));
         }
 
         [Fact]

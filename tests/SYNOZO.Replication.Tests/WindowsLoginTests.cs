@@ -33,5 +33,16 @@ namespace SYNOZO.Replication.Tests
             Assert.Equal(new[] { "name", "stores", "staff" }, UploadServer.ReadZip(received)["tables.csv"]);
             Assert.Empty(Directory.GetFiles(SqlServerStandIn.Start().DataDir, "ERPX1*.db"));
         }
+
+        [Fact]
+        public void LocalModeReportsABackupTheServerCannotRestore()
+        {
+            SqlServerStandIn.Start();
+            UploadServer.SaveSettings("X1", 0, "Depot");
+            string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bak");
+
+            string failure = Assert.Single(UploadServer.Failures(() => TransferProcessor.Instance.ManualUploadByLocalModeTask(missing)));
+            Assert.StartsWith("还原数据库文件[" + missing + "]失败", failure);
+        }
     }
 }
