@@ -76,6 +76,7 @@ namespace Stubs.SqlServer
     internal class Session
     {
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        private static readonly byte[] ReturnStatus = { 0x79, 0, 0, 0, 0 };
         private static readonly Regex ThreePartName = new Regex(@"(?:\[([^\]]+)\]|([A-Za-z_][\w$#@]*))\s*\.\s*(?:\[dbo\]|dbo)?\s*\.\s*", RegexOptions.IgnoreCase);
         private static readonly Regex TwoPartName = new Regex(@"(?:\[dbo\]|\bdbo)\s*\.\s*", RegexOptions.IgnoreCase);
         private static readonly Regex Backup = new Regex(@"^BACKUP\s+DATABASE\s+(?:\[((?:[^\]]|\]\])+)\]|(\w+))\s+TO\s+DISK\s*=\s*N?'((?:[^']|'')*)'", RegexOptions.IgnoreCase);
@@ -379,7 +380,7 @@ namespace Stubs.SqlServer
                 return;
             }
             File.Copy(source, server.DatabaseFile(parameters["@dbname"]), true);
-            Send(Concat(Token(0x79, null, BitConverter.GetBytes(0)), Done(0xFE, 0x10, 0, 1)));
+            Send(Concat(ReturnStatus, Done(0xFE, 0x10, 0, 1)));
         }
 
         /// <summary>Runs a batch (or sp_executesql's statement); every statement ends with its own DONE.</summary>
@@ -406,7 +407,7 @@ namespace Stubs.SqlServer
             }
             if (rpc)
             {
-                byte[] end = Concat(Token(0x79, null, BitConverter.GetBytes(0)), Done(0xFE, 0, 0, 0));
+                byte[] end = Concat(ReturnStatus, Done(0xFE, 0, 0, 0));
                 reply.Write(end, 0, end.Length);
             }
             if (reply.Length == 0)
@@ -601,10 +602,10 @@ namespace Stubs.SqlServer
             return Concat(new[] { token }, BitConverter.GetBytes(status), BitConverter.GetBytes(command), BitConverter.GetBytes(rows));
         }
 
-        /// <summary>A token with a two-byte length before its body (none when length is null).</summary>
-        private static byte[] Token(byte token, byte[] body, byte[] fixedBody = null)
+        /// <summary>A token with a two-byte length before its body.</summary>
+        private static byte[] Token(byte token, byte[] body)
         {
-            return body == null ? Concat(new[] { token }, fixedBody) : Concat(new[] { token }, BitConverter.GetBytes((ushort)body.Length), body);
+            return Concat(new[] { token }, BitConverter.GetBytes((ushort)body.Length), body);
         }
 
         private static byte[] BVarchar(string text)
