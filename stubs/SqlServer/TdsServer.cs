@@ -430,9 +430,8 @@ namespace Stubs.SqlServer
                     open.Dispose();
                     connections.Remove(name);
                 }
-                if (name != null && !name.Equals("master", StringComparison.OrdinalIgnoreCase) && File.Exists(server.DatabaseFile(name)))
+                if (name != null && File.Exists(server.DatabaseFile(name)))
                 {
-                    SQLiteConnection.ClearAllPools();
                     File.Delete(server.DatabaseFile(name));
                 }
                 return Done(done, more, 0, 0);
