@@ -35,6 +35,9 @@ namespace SYNOZO.Replication.Core
 
         private List<string> worklist = new List<string>();
 
+        /// <summary>备份任务锁, 各次备份共用CSV目录, 依次执行</summary>
+        private object backupLock = new object();
+
         public OutputProcessor()
         {
             // Creates the CSV and ZIP folders up front. PackFile deletes the CSV folder at the end
@@ -78,7 +81,8 @@ namespace SYNOZO.Replication.Core
         public void Backup(bool immediately)
         {
             // As a background thread, it does not keep the process alive on shutdown. BelowNormal
-            // priority keeps the export from competing with the host application.
+            // priority keeps the export from competing with the host application. BackupTask runs
+            // one backup at a time, so a second call waits for the first.
             Thread thread = new Thread(this.BackupTask) { IsBackground = true, Priority = ThreadPriority.BelowNormal };
             thread.Start(immediately);
         }
@@ -92,6 +96,7 @@ namespace SYNOZO.Replication.Core
             bool forceBackup = (bool)state;
             TransferConfiguration transferConfig = XmlConfigurationMapper.Get<TransferConfiguration>();
             SetupConfiguration setupConfig = XmlConfigurationMapper.Get<SetupConfiguration>();
+            Monitor.Enter(this.backupLock);
             try
             {
                 if (!File.Exists(ResourcePath))
@@ -177,6 +182,10 @@ namespace SYNOZO.Replication.Core
                 this.HandleNotifyFail(this, EventArgs.Empty);
                 this.HandleNotifyComplete(this, EventArgs.Empty);
                 LoggerHelper.Error("备份处理失败,失败内容:\r\n", ex);
+            }
+            finally
+            {
+                Monitor.Exit(this.backupLock);
             }
         }
 
@@ -330,7 +339,7 @@ namespace SYNOZO.Replication.Core
 
                     // Prefixes the file name with the hash. For example, ZIP\Db.zip with hash H
                     // becomes ZIP\H_Db.zip.
-                    var newFileName = packFile.Replace(Path.GetFileNameWithoutExtension(packFile), name + "_" + Path.GetFileNameWithoutExtension(packFile));
+                    var newFileName = Path.Combine(Path.GetDirectoryName(packFile), name + "_" + Path.GetFileName(packFile));
 
                     // An earlier archive with identical content has the same name and is replaced.
                     if (File.Exists(newFileName))
@@ -470,9 +479,14 @@ namespace SYNOZO.Replication.Core
                             for (int j = 0; j < dt.Columns.Count; j++)
                             {
                                 // Commas inside values become full-width commas, so every row
-                                // keeps the same number of fields as the header. Values are not
-                                // quoted.
-                                tmpstr += dt.Rows[i][j].ToString().Replace(",", "，");
+                                // keeps the same number of fields as the header. A value with a
+                                // quote or a line break is quoted, with its quotes doubled.
+                                string value = dt.Rows[i][j].ToString().Replace(",", "，");
+                                if (value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
+                                {
+                                    value = "\"" + value.Replace("\"", "\"\"") + "\"";
+                                }
+                                tmpstr += value;
                                 if (j < dt.Columns.Count - 1)
                                 {
                                     tmpstr += ",";
@@ -558,6 +572,12 @@ namespace SYNOZO.Replication.Core
                     continue;
                 }
 
+                if (string.IsNullOrEmpty(transferConfig.Host))
+                {
+                    LoggerHelper.Warn("尚未配置服务器地址,文件" + zipFilePath + "上传失败！");
+                    continue;
+                }
+
                 // The path stays in worklist until SendComplete removes it. A second call while an
                 // upload is in progress skips that file.
                 lock (this.worklist)
@@ -568,12 +588,6 @@ namespace SYNOZO.Replication.Core
                     }
 
                     this.worklist.Add(zipFilePath);
-                }
-
-                if (string.IsNullOrEmpty(transferConfig.Host))
-                {
-                    LoggerHelper.Warn("尚未配置服务器地址,文件" + zipFilePath + "上传失败！");
-                    continue;
                 }
 
                 // Each file gets its own ChunkClient, so files are sent one after another only as
@@ -965,7 +979,7 @@ namespace SYNOZO.Replication.Core
                 {
                     using (WebClient wc = new WebClient())
                     {
-                        string url = string.Format(NotifyUrl, company, status.ToString());
+                        string url = string.Format(NotifyUrl, Uri.EscapeDataString(company), status.ToString());
                         wc.DownloadString(url);
                     }
                 }

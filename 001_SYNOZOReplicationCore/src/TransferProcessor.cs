@@ -652,10 +652,15 @@ namespace SYNOZO.Replication.Core
                             data = "";
                             for (int j = 0; j < dt.Columns.Count; j++)
                             {
-                                // Values are written without quoting. Commas inside a value become
-                                // the full-width comma so they don't split the field. Other
-                                // characters, such as line breaks, are written unchanged.
-                                data += dt.Rows[i][j].ToString().Replace(",", "，");
+                                // Commas inside a value become the full-width comma so they don't
+                                // split the field. A value with a quote or a line break is quoted,
+                                // with its quotes doubled, so it stays one field of one row.
+                                string value = dt.Rows[i][j].ToString().Replace(",", "，");
+                                if (value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
+                                {
+                                    value = "\"" + value.Replace("\"", "\"\"") + "\"";
+                                }
+                                data += value;
                                 if (j < dt.Columns.Count - 1)
                                 {
                                     data += ",";
@@ -715,10 +720,10 @@ namespace SYNOZO.Replication.Core
                         return string.Empty;
                     }
                     this.InvokeCompressedFileHashHandler(hash);
-                    // Renames by putting the hash in front of the stem anywhere it appears in the
-                    // path. For example, ZIP\ERPX1.zip becomes ZIP\<hash>_ERPX1.zip. The old name
-                    // is gone after the move, so callers must use the returned path.
-                    string newPackFile = packFile.Replace(Path.GetFileNameWithoutExtension(packFile), hash + "_" + Path.GetFileNameWithoutExtension(packFile));
+                    // Renames by putting the hash in front of the file name. For example,
+                    // ZIP\ERPX1.zip becomes ZIP\<hash>_ERPX1.zip. The old name is gone after the
+                    // move, so callers must use the returned path.
+                    string newPackFile = Path.Combine(Path.GetDirectoryName(packFile), hash + "_" + Path.GetFileName(packFile));
                     // File.Move throws if the target exists, so an earlier file with the same hash
                     // name is removed first.
                     if (File.Exists(newPackFile))
@@ -995,9 +1000,9 @@ namespace SYNOZO.Replication.Core
 
                 //新的备份方式
                 string workspace = this.GetWorkspace(string.Format("{0:yyyyMMddHHmmssfff}.full", DateTime.Now));
-                TransferRepository.FullBackup(newSetup, workspace);
-                // CompressBackup may return null. UploadToServer treats a null entry as a missing
-                // file and skips it.
+                workspace = TransferRepository.FullBackup(newSetup, workspace);
+                // A failed backup gives null, and so does CompressBackup then. UploadToServer treats
+                // a null entry as a missing file and skips it.
                 backupFiles.Add(this.CompressBackup(workspace));
             }
 
@@ -1007,7 +1012,7 @@ namespace SYNOZO.Replication.Core
         private List<string> GetAdditionBackupFile(SetupConfiguration configuration)
         {
             string workspace = this.GetWorkspace(string.Format("{0:yyyyMMddHHmmssfff}.addition", DateTime.Now));
-            TransferRepository.AdditionBack(configuration, workspace);
+            workspace = TransferRepository.AdditionBack(configuration, workspace);
             return new List<string> { this.CompressBackup(workspace) };
         }
 
@@ -1036,6 +1041,9 @@ namespace SYNOZO.Replication.Core
                         }
                     }
                 }
+                // Only the .up file is uploaded, so the uncompressed backup is removed once it is
+                // compressed.
+                File.Delete(fileName);
                 //改名为hash命名
                 if (File.Exists(uploadFile))
                 {

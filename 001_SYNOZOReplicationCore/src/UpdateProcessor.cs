@@ -262,6 +262,7 @@ namespace SYNOZO.Replication.Core
                 if (process.ProcessName.Equals(this.UpdateToolProcessName, StringComparison.OrdinalIgnoreCase))
                 {
                     process.Kill();
+                    process.WaitForExit();
                     break;
                 }
             }

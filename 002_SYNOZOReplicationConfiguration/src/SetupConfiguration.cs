@@ -107,7 +107,7 @@ namespace SYNOZO.Replication.Configuration
             }
             // Port 1433 is fixed here, so a server on another port cannot be reached through this
             // method.
-            return string.Format("Data Source={0},1433;Initial Catalog={1};Integrated Security=False;User ID={2};Password={3};Connect Timeout=15;Encrypt=False;TrustServerCertificate=False", Address, dbName, UserName, Password);
+            return string.Format("Data Source={0},1433;Initial Catalog={1};Integrated Security=False;User ID={2};Password='{3}';Connect Timeout=15;Encrypt=False;TrustServerCertificate=False", Address, dbName, UserName, Password == null ? null : Password.Replace("'", "''"));
         }
 
         public static string CreateConnection(Int32 authType)
@@ -127,7 +127,7 @@ namespace SYNOZO.Replication.Configuration
                 // master.
                 return string.Format("Data Source=.;Initial Catalog=master;Integrated Security=True;");
             }
-            return string.Format("Data Source={0},1433;Initial Catalog=master;Integrated Security=False;User ID={1};Password={2};Connect Timeout=15;Encrypt=False;TrustServerCertificate=False", address, username, password);
+            return string.Format("Data Source={0},1433;Initial Catalog=master;Integrated Security=False;User ID={1};Password='{2}';Connect Timeout=15;Encrypt=False;TrustServerCertificate=False", address, username, password == null ? null : password.Replace("'", "''"));
         }
 
 

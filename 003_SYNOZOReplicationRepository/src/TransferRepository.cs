@@ -1,6 +1,7 @@
 namespace SYNOZO.Replication.Repository
 {
     using SYNOZO.Replication.Configuration;
+    using SYNOZO.Replication.Utility;
     using System;
     using System.Collections.Generic;
     using System.Data;
@@ -110,18 +111,16 @@ namespace SYNOZO.Replication.Repository
         }
 
         /// <summary>
-        /// Returns the same file name it was given, whether or not the backup succeeded.
+        /// Returns the file name it was given when the backup succeeded, otherwise null.
         /// </summary>
         public static string AdditionBack(SetupConfiguration restore, string fileName)
         {
-            DatabaseBak(restore.CreateConnectionString(), AdditionBak, restore.Database, fileName);
-            return fileName;
+            return DatabaseBak(restore.CreateConnectionString(), AdditionBak, restore.Database, fileName) ? fileName : null;
         }
 
         public static string FullBackup(SetupConfiguration restore, string fileName)
         {
-            DatabaseBak(restore.CreateConnectionString(), FullBak, restore.Database, fileName);
-            return fileName;
+            return DatabaseBak(restore.CreateConnectionString(), FullBak, restore.Database, fileName) ? fileName : null;
         }
 
         public static List<string> EnumerateDatabase(string connection, string name)
@@ -165,9 +164,9 @@ namespace SYNOZO.Replication.Repository
         }
 
         /// <summary>
-        /// Every error is swallowed, so callers cannot tell whether the backup file was written.
+        /// Errors are logged and give false, so callers can tell whether the backup file was written.
         /// </summary>
-        private static void DatabaseBak(string connection, string sql, string database, string filename)
+        private static bool DatabaseBak(string connection, string sql, string database, string filename)
         {
             try
             {
@@ -180,9 +179,12 @@ namespace SYNOZO.Replication.Repository
                     cmd.CommandText = string.Format(sql, EscapeIdentifier(database), EscapeLiteral(filename));
                     cmd.ExecuteNonQuery();
                 }
+                return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LoggerHelper.Error(string.Format("备份数据库[{0}]失败,失败内容:\r\n", database), ex);
+                return false;
             }
         }
 

@@ -8,10 +8,13 @@ namespace SYNOZO.Replication.Utility
 {
     public class AppHelper
     {
+        /// <summary>单实例互斥量, 保持引用直到进程结束</summary>
+        private static Mutex mutex;
+
         public static bool CheckMutex(string name)
         {
             bool ret;
-            Mutex mutex = new Mutex(true, name, out ret);
+            mutex = new Mutex(true, name, out ret);
             return ret;
         }
         public static bool ProgramStart()
@@ -32,7 +35,7 @@ namespace SYNOZO.Replication.Utility
             StringBuilder ret = new StringBuilder();
             try
             {
-                using (FileStream fileStream = new FileStream(fileName, FileMode.Open))
+                using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     MD5 md = new MD5CryptoServiceProvider();
                     byte[] val = md.ComputeHash(fileStream);

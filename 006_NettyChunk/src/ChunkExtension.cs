@@ -60,7 +60,7 @@ namespace Netty.Chunk
             StringBuilder sb = new StringBuilder();
             try
             {
-                using (FileStream file = new FileStream(fileName, FileMode.Open))
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     MD5 md5 = new MD5CryptoServiceProvider();
                     byte[] retVal = md5.ComputeHash(file);

@@ -31,6 +31,35 @@ namespace SYNOZO.Replication.Tests
             string[] lines = zip["tables.csv"];
             Assert.Equal("name", lines[0]);
             Assert.Equal(new[] { "customer", "goods", "orders" }, lines.Skip(1).OrderBy(l => l));
+
+            // A database named like a folder of the program's path (tests/SYNOZO.Replication.Tests/...).
+            SqlServerStandIn.CreateDatabase("Tests", "runs");
+            UploadServer.SaveSettings("X1", 1, "Tests", SqlServerStandIn.Password);
+
+            OutputProcessor.Instance.Backup(true);
+
+            Assert.Equal(new[] { "name", "runs" }, UploadServer.ReadZip(UploadServer.WaitFor(name => name.EndsWith("_Tests.zip")))["tables.csv"]);
+        }
+
+        [Fact]
+        public void ExportRunsOneBackupAtATime()
+        {
+            SqlServerStandIn.CreateDatabase("Twice", "a", "b", "c");
+            SqlServerStandIn.CreateDatabase("Twice2", "d", "e", "f");
+            UploadServer.SaveSettings("X1", 1, "Twice", SqlServerStandIn.Password);
+            // With no host the zips stay in ZIP/.
+            XmlConfigurationMapper.Set(new TransferConfiguration { Interval = "1.00:00:00", Host = string.Empty });
+            int failures = 0;
+            OutputProcessor.Instance.NotifyFail = (sender, e) => Interlocked.Increment(ref failures);
+            OutputProcessor.Instance.NotifyComplete = null;
+
+            Thread first = new Thread(OutputProcessor.Instance.BackupTask);
+            first.Start(true);
+            OutputProcessor.Instance.BackupTask(true);
+            first.Join();
+
+            Assert.Equal(0, failures);
+            Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZIP"), "*_Twice.zip").ToList().ForEach(File.Delete);
         }
 
         [Fact]
@@ -42,7 +71,7 @@ namespace SYNOZO.Replication.Tests
             string backup = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backup");
             if (Directory.Exists(backup))
             {
-                Directory.GetFiles(backup, "*.up").ToList().ForEach(File.Delete);
+                Directory.GetFiles(backup).ToList().ForEach(File.Delete);
             }
             string hash = null;
             TransferProcessor.Instance.CompressedFileHashHandler = h => hash = h;
@@ -64,6 +93,10 @@ namespace SYNOZO.Replication.Tests
                 Assert.Equal(new[] { "items", "moves" }, tables);
             }
             UploadServer.WaitUntil(() => !string.IsNullOrEmpty(XmlConfigurationMapper.Get<SetupConfiguration>().OptionTime));
+            Assert.Empty(Directory.GetFiles(backup, "*.full"));
+
+            // A backup that fails gives no file name.
+            Assert.Null(TransferRepository.FullBackup(new SetupConfiguration { AuthType = 1, Address = "127.0.0.1", UserName = SqlServerStandIn.User, Password = "wrong", Database = "Stock" }, Path.Combine(backup, "failed.full")));
         }
 
         [Fact]
