@@ -74,8 +74,9 @@ namespace Netty
                 bool timeOut = !connectEvent.WaitOne((int)TimeSpan.FromMinutes(5).TotalMilliseconds);
                 if (timeOut || !channel.SocketConnected())
                 {
-                    // A timeout or refused connection reports a failure with null arguments,
-                    // because no channel is bound yet.
+                    // A timeout or refused connection closes the socket and reports a failure with
+                    // null arguments, because no channel is bound yet.
+                    socket.Close();
                     this.OnChannelFailure(null, null);
                     return false;
                 }

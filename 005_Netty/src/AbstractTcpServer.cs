@@ -44,9 +44,11 @@ namespace Netty
         /// </summary>
         public virtual void Stop()
         {
-            // Throws if Start was never called, because listener is null.
-            listener.Stop();
+            // Throws if Start was never called, because listener is null. The field is cleared
+            // before the listener stops, so the aborted accept does not start another one.
+            TcpListener current = listener;
             listener = null;
+            current.Stop();
         }
 
         /// <summary>
@@ -179,16 +181,16 @@ namespace Netty
         {
             if (channel != null)
             {
+                //清理
+                channel.Dispose();
+
                 //回收通道
                 lock (channels)
                 {
-                    // The slot goes back on the stack before Dispose runs, so a new accept can pop
-                    // it while it is still being cleaned.
+                    // The slot goes back on the stack only after Dispose has run, so a new accept
+                    // never pops it while it is still being cleaned.
                     channels.Push(channel);
                 }
-
-                //清理
-                channel.Dispose();
             }
         }
 
@@ -277,9 +279,13 @@ namespace Netty
             }
             finally
             {
-                // Re-armed in finally so one bad client never stops accepting; this throws if Stop
-                // has already nulled the listener.
-                listener.BeginAcceptSocket(OnAcceptSocket, null);
+                // Re-armed in finally so one bad client never stops accepting, until Stop has
+                // nulled the listener.
+                TcpListener current = listener;
+                if (current != null)
+                {
+                    current.BeginAcceptSocket(OnAcceptSocket, null);
+                }
             }
         }
 

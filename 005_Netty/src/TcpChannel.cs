@@ -417,9 +417,9 @@ namespace Netty
             if (!messageSendCompleted)
             {
                 packetProtocol.SendAsync(e);
-                // If the socket is gone, this path calls back into the handler itself to reach the
-                // error branch.
-                if (socket == null || !SocketConnected()) { this.OnSendComplate(this, sendEventArgs); return; }
+                // If the socket is gone, this path marks the event as failed and calls back into the
+                // handler itself to reach the error branch.
+                if (socket == null || !SocketConnected()) { sendEventArgs.SocketError = SocketError.NotConnected; this.OnSendComplate(this, sendEventArgs); return; }
 
                 bool willRaiseEvent = socket.SendAsync(sendEventArgs);
 
@@ -441,6 +441,7 @@ namespace Netty
             object message = sendMessage;
 
             // 尝试从队列中获取下一个要发送的对象
+            bool sendNext;
             lock (sendQueue)
             {
                 if (sendQueue.Count > 0)
@@ -451,10 +452,13 @@ namespace Netty
                 {
                     sendMessage = null;
                 }
+                // Decided under the lock: once sendMessage is null, a SendAsync on another thread
+                // may take it and start that send itself.
+                sendNext = sendMessage != null;
             }
 
             // 实施发送下一个数据包
-            if (sendMessage != null)
+            if (sendNext)
             {
                 this.SendCurrent();
                 return;

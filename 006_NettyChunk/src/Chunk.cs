@@ -57,7 +57,7 @@ namespace Netty.Chunk
 				using (BinaryWriter bw = new BinaryWriter(ms))
 				{
 					bw.Write(this.Flag);
-					bw.Write(this.FileName);
+					bw.Write(this.FileName ?? string.Empty);
 					bw.Write(this.FileSize);
 					bw.Write(this.ChunkSize);
 					bw.Write(this.ChunkCount);

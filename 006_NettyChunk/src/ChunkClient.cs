@@ -37,6 +37,9 @@ namespace Netty.Chunk
 
         /// <summary>文件传送计数器</summary>
         private AutoResetEvent sendEvent = new AutoResetEvent(false);
+
+        /// <summary>最后一块已发出, 断开时方为发送完成</summary>
+        private bool lastChunkSent;
         
         #endregion
 
@@ -87,7 +90,8 @@ namespace Netty.Chunk
                 }
             }
 
-            if (SendComplete != null)
+            // 未发完最后一块的断开(连接失败、超时、中断)不算发送完成, 文件留待续传
+            if (SendComplete != null && lastChunkSent)
             {
                 SendComplete(fileName, EventArgs.Empty);
             }
@@ -122,6 +126,7 @@ namespace Netty.Chunk
 				}
 			}
 
+			lastChunkSent |= flag == 1 && chunk.ChunkIndex + 1 == chunk.ChunkCount;
 			if (NotifyComplete != null)
 			{
 				if (flag == -1 || flag == 1 && chunk.ChunkIndex + 1 == chunk.ChunkCount)
@@ -221,6 +226,7 @@ namespace Netty.Chunk
 					this.OnProcessesFail(null, null);
 					this.OnSendFailure(null, data);
 					this.OnDisconnect(null);
+					return;
 				}
 			}
 		}

@@ -160,6 +160,14 @@ namespace Netty.Chunk
 					}
 				}
 			}
+			else
+			{
+				// 已有文件(续传或重传)调整为本次的文件尺寸
+				using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Write))
+				{
+					fs.SetLength(fileSize);
+				}
+			}
 		}
 
 		private void InitCfgFile(string cfgFile, int chunkIndex)

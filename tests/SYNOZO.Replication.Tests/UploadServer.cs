@@ -14,8 +14,7 @@ using SYNOZO.Replication.Utility;
 namespace SYNOZO.Replication.Tests
 {
     /// <summary>
-    /// One ChunkServer on a free local port for the whole run (Stop would break its pending accept),
-    /// with BizUI.config pointed at it.
+    /// One ChunkServer on a free local port for the whole run, with BizUI.config pointed at it.
     /// </summary>
     public static class UploadServer
     {
@@ -28,10 +27,7 @@ namespace SYNOZO.Replication.Tests
             {
                 if (host == null)
                 {
-                    TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                    probe.Start();
-                    int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                    probe.Stop();
+                    int port = FreePort();
                     ChunkServer server = new ChunkServer();
                     server.TransferSuccess = (sender, e) =>
                     {
@@ -47,6 +43,16 @@ namespace SYNOZO.Replication.Tests
             }
             XmlConfigurationMapper.Set(new TransferConfiguration { Interval = "1.00:00:00", Host = host });
             return host;
+        }
+
+        /// <summary>A local port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>The path of the first received file whose name matches, waiting up to a minute.</summary>

@@ -2,8 +2,11 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Netty.Chunk;
+using SYNOZO.Replication.Configuration;
 using SYNOZO.Replication.Core;
+using SYNOZO.Replication.Utility;
 using Xunit;
 
 namespace SYNOZO.Replication.Tests
@@ -27,6 +30,35 @@ namespace SYNOZO.Replication.Tests
 
             string received = UploadServer.WaitFor(name => name == Path.GetFileName(file));
             Assert.Equal(data, File.ReadAllBytes(received));
+        }
+
+        [Fact]
+        public void ChunkServerReplacesAnEarlierUploadOfTheSameName()
+        {
+            string host = UploadServer.Start();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bin");
+            File.WriteAllBytes(file, new byte[20000]);
+            new ChunkClient().Send(new UserToken(file, host));
+            UploadServer.WaitFor(name => name == Path.GetFileName(file));
+            byte[] data = new byte[1000];
+            new Random(1).NextBytes(data);
+            File.WriteAllBytes(file, data);
+
+            new ChunkClient().Send(new UserToken(file, host));
+
+            Assert.Equal(data, File.ReadAllBytes(UploadServer.WaitFor(name => name == Path.GetFileName(file))));
+        }
+
+        [Fact]
+        public void ChunkServerStopsWithItsAcceptPending()
+        {
+            ChunkServer server = new ChunkServer();
+            server.Start("127.0.0.1", UploadServer.FreePort());
+
+            server.Stop();
+
+            // The aborted accept must not take the process down.
+            Thread.Sleep(500);
         }
 
         [Fact]
@@ -83,13 +115,13 @@ namespace SYNOZO.Replication.Tests
             using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + file))
             {
                 conn.Open();
-                new SQLiteCommand("create table goods(id int); create table customer(name text);", conn).ExecuteNonQuery();
+                new SQLiteCommand("create table goods(id int); create table customer(name text); create table [5\" pipes](id int);", conn).ExecuteNonQuery();
             }
 
             TransferProcessor.Instance.BeginManualUploadByLocalMode(file);
 
             string received = UploadServer.WaitFor(name => name.Contains("_ERPCY") && name.EndsWith(".zip"));
-            Assert.Equal(new[] { "name", "goods", "customer" }, UploadServer.ReadZip(received)["tables.csv"]);
+            Assert.Equal(new[] { "name", "goods", "customer", "\"5\"\" pipes\"" }, UploadServer.ReadZip(received)["tables.csv"]);
         }
 
         [Fact]
@@ -111,10 +143,38 @@ namespace SYNOZO.Replication.Tests
             string zip = Path.Combine(Base, "ZIP", Guid.NewGuid().ToString("N") + "_Shop.zip");
             File.WriteAllBytes(zip, new byte[5000]);
 
+            // No host yet: the zip waits for a later send.
+            XmlConfigurationMapper.Set(new TransferConfiguration { Interval = "1.00:00:00", Host = string.Empty });
+            OutputProcessor.Instance.XcUpload();
+            UploadServer.Start();
+
             OutputProcessor.Instance.XcUpload();
 
             UploadServer.WaitFor(name => name == Path.GetFileName(zip));
             UploadServer.WaitUntil(() => !File.Exists(zip));
+        }
+
+        [Fact]
+        public void SendKeepsTheZipWhenTheServerRefusesTheConnection()
+        {
+            UploadServer.SaveSettings("X1", 1, "Shop");
+            XmlConfigurationMapper.Set(new TransferConfiguration { Interval = "1.00:00:00", Host = "127.0.0.1:" + UploadServer.FreePort() });
+            Directory.CreateDirectory(Path.Combine(Base, "ZIP"));
+            string zip = Path.Combine(Base, "ZIP", Guid.NewGuid().ToString("N") + "_Shop.zip");
+            File.WriteAllBytes(zip, new byte[5000]);
+            using (ManualResetEventSlim failed = new ManualResetEventSlim())
+            {
+                OutputProcessor.Instance.NotifyFail = (sender, e) => failed.Set();
+                OutputProcessor.Instance.NotifyComplete = null;
+
+                OutputProcessor.Instance.XcUpload(null, new[] { zip });
+
+                Assert.True(failed.Wait(TimeSpan.FromMinutes(1)));
+                Thread.Sleep(500);
+                OutputProcessor.Instance.NotifyFail = null;
+            }
+            Assert.True(File.Exists(zip));
+            File.Delete(zip);
         }
     }
 }
