@@ -55,7 +55,7 @@ namespace Netty.Chunk
 			return chunkCount;
 		}
 
-        public static string CompushMd5(string fileName)
+        public static string ComputeMd5(string fileName)
         {
             StringBuilder sb = new StringBuilder();
             try

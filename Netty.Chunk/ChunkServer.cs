@@ -65,8 +65,8 @@ namespace Netty.Chunk
                 if (chunk.Flag == 0)
                 {
                     //压入当前文件块索引至指定客户端对应耦应用域
-                    int chkunkIndex = this.GetChunkIndex(tempFileCfg);
-						var bytes = BitConverter.GetBytes(chkunkIndex);						
+                    int chunkIndex = this.GetChunkIndex(tempFileCfg);
+						var bytes = BitConverter.GetBytes(chunkIndex);						
 						channel.SendAsync(bytes);
 
 					if (TransferStart != null)
@@ -75,7 +75,7 @@ namespace Netty.Chunk
 					}
 
                     //计算当前在传输的文件大小
-                    this.InitlizeFile(tempPath, chunk.FileSize);
+                    this.InitializeFile(tempPath, chunk.FileSize);
 					//关闭之前的文件数据流
 					var o = channel.ChannelData as IDisposable;
 					if (o != null)
@@ -97,7 +97,7 @@ namespace Netty.Chunk
 				//完成读取的条件是:数据块读取完毕并且为最后一块
 				if (chunk.Flag == 1 && chunk.ChunkIndex + 1 == chunk.ChunkCount)
 				{
-					this.OnChuckComplete(chunk, tempFileCfg, tempPath, channel);
+					this.OnChunkComplete(chunk, tempFileCfg, tempPath, channel);
 				}
 			}
 		}
@@ -135,7 +135,7 @@ namespace Netty.Chunk
 			return chunkIndex;
 		}
 
-        private void InitlizeFile(string fileName, long fileSize)
+        private void InitializeFile(string fileName, long fileSize)
 		{
 			// 文件不存在,则初始化新文件
 			if (!File.Exists(fileName))
@@ -198,7 +198,7 @@ namespace Netty.Chunk
 			}
 		}
 
-        protected virtual void OnChuckComplete(Chunk chunk, string cfgFile, string fileName, TcpChannel channel)
+        protected virtual void OnChunkComplete(Chunk chunk, string cfgFile, string fileName, TcpChannel channel)
         {
             //释放channel及其对应的ChannelData
             try

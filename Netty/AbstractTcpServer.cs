@@ -23,7 +23,7 @@ namespace Netty
         /// <summary>
         /// 服务端配置
         /// </summary>
-        private TcpServerConfiguration configutation;
+        private TcpServerConfiguration configuration;
 
         /// <summary>
         /// 客户端交互通道堆栈
@@ -33,10 +33,10 @@ namespace Netty
         /// <summary>
         /// 创建服务端的新实例，并使用指定的配置文件
         /// </summary>
-        /// <param name="configutation">配置文件</param>
-        public AbstractTcpServer(TcpServerConfiguration configutation)
+        /// <param name="configuration">配置文件</param>
+        public AbstractTcpServer(TcpServerConfiguration configuration)
         {
-            this.configutation = configutation;
+            this.configuration = configuration;
         }
 
         /// <summary>
@@ -63,9 +63,9 @@ namespace Netty
             }
 
             //初始化缓冲池
-            BufferSlicePool pool = new BufferSlicePool(configutation.BufferSize, configutation.MaxConnections);
+            BufferSlicePool pool = new BufferSlicePool(configuration.BufferSize, configuration.MaxConnections);
             //创建交互通道池
-            for (int i = 0; i < configutation.MaxConnections; i++)
+            for (int i = 0; i < configuration.MaxConnections; i++)
             {
                 // Channels and buffers are created up front; accepting a socket never allocates a
                 // new channel.
@@ -74,7 +74,7 @@ namespace Netty
             }
 
             listener = new TcpListener(localEP);
-            listener.Start(configutation.BackLog);
+            listener.Start(configuration.BackLog);
             // Only one accept is pending at a time; OnAcceptSocket queues the next one.
             listener.BeginAcceptSocket(this.OnAcceptSocket, null);
         }

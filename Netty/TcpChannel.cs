@@ -56,15 +56,15 @@ namespace Netty
             this.packetProtocol = packetProtocol;
             // Whole messages decoded by the protocol are forwarded to ReceiveComplete through this
             // overload.
-            this.packetProtocol.Complete = this.OnReceiveComplate;
+            this.packetProtocol.Complete = this.OnReceiveComplete;
 
             // 绑定接收数据回调事件
             receiveEventArgs = new SocketAsyncEventArgs();
             receiveEventArgs.SetBuffer(buffer.Buffer, buffer.Offset, buffer.Count);
-            receiveEventArgs.Completed += OnReceiveComplate;
+            receiveEventArgs.Completed += OnReceiveComplete;
             // 绑定发送数据完成回调事件
             sendEventArgs = new SocketAsyncEventArgs();
-            sendEventArgs.Completed += OnSendComplate;
+            sendEventArgs.Completed += OnSendComplete;
         }
 
         /// <summary>
@@ -143,11 +143,11 @@ namespace Netty
 
             // 新建发送事件句柄
             sendEventArgs = new SocketAsyncEventArgs();
-            sendEventArgs.Completed += OnSendComplate;
+            sendEventArgs.Completed += OnSendComplete;
             // 新建接收事件句柄
             receiveEventArgs = new SocketAsyncEventArgs();
             receiveEventArgs.SetBuffer(recvBuffer, 0, recvBuffer.Length);
-            receiveEventArgs.Completed += OnReceiveComplate;
+            receiveEventArgs.Completed += OnReceiveComplete;
 
             // 附加当前Socket为发送句柄
             sendEventArgs.AcceptSocket = socket;
@@ -177,7 +177,7 @@ namespace Netty
             }
             lock (sendQueue)
             {
-                // Only one send runs at a time; later messages wait here and OnSendComplate
+                // Only one send runs at a time; later messages wait here and OnSendComplete
                 // dequeues them in FIFO order.
                 if (sendMessage != null)
                 {
@@ -206,14 +206,14 @@ namespace Netty
                 // 如果操作同步完成，将自行处理一次接收过程
                 if (!willRaiseEvent)
                 {
-                    this.OnReceiveComplate(null, receiveEventArgs);
+                    this.OnReceiveComplete(null, receiveEventArgs);
                 }
             }
             catch (Exception ex)
             {
                 // 停止对当前Socket的所有操作
-                this.HandelReceiveFailure(this, ex);
-                this.HandelChannelFailure(this, ex);
+                this.HandleReceiveFailure(this, ex);
+                this.HandleChannelFailure(this, ex);
                 this.HandleProcessesFail(this, null);
                 this.HandleDisconnect(SocketError.ConnectionReset);
             }
@@ -317,14 +317,14 @@ namespace Netty
                 // 同步完成则自行处理
                 if (!willRaiseEvent)
                 {
-                    this.OnSendComplate(this, sendEventArgs);
+                    this.OnSendComplete(this, sendEventArgs);
                 }
             }
             catch (Exception ex)
             {
                 // 停止对当前Socket的所有操作
-                this.HandlSendFailure(this, sendMessage);
-                this.HandelChannelFailure(this, ex);
+                this.HandleSendFailure(this, sendMessage);
+                this.HandleChannelFailure(this, ex);
                 this.HandleProcessesFail(this, sendMessage);
                 this.HandleDisconnect(SocketError.ConnectionReset);
             }
@@ -335,7 +335,7 @@ namespace Netty
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnReceiveComplate(object sender, SocketAsyncEventArgs e)
+        private void OnReceiveComplete(object sender, SocketAsyncEventArgs e)
         {
             // An empty successful read normally means the peer closed; it is retried up to four
             // times (counts 0 to 3) before being treated as a disconnect.
@@ -372,8 +372,8 @@ namespace Netty
                 Console.WriteLine("数据接收异常：{0}", ex.Message);
 
                 // 停止对当前Socket的所有操作
-                this.HandelReceiveFailure(this, ex);
-                this.HandelChannelFailure(this, ex);
+                this.HandleReceiveFailure(this, ex);
+                this.HandleChannelFailure(this, ex);
                 this.HandleProcessesFail(this, null);
                 this.HandleDisconnect(SocketError.ConnectionReset);
 
@@ -394,7 +394,7 @@ namespace Netty
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnSendComplate(object sender, SocketAsyncEventArgs e)
+        private void OnSendComplete(object sender, SocketAsyncEventArgs e)
         {
             // On error or zero bytes the queue is not advanced, so pending messages stay until
             // Dispose clears them.
@@ -419,13 +419,13 @@ namespace Netty
                 packetProtocol.SendAsync(e);
                 // If the socket is gone, this path marks the event as failed and calls back into the
                 // handler itself to reach the error branch.
-                if (socket == null || !SocketConnected()) { sendEventArgs.SocketError = SocketError.NotConnected; this.OnSendComplate(this, sendEventArgs); return; }
+                if (socket == null || !SocketConnected()) { sendEventArgs.SocketError = SocketError.NotConnected; this.OnSendComplete(this, sendEventArgs); return; }
 
                 bool willRaiseEvent = socket.SendAsync(sendEventArgs);
 
                 if (!willRaiseEvent)
                 {
-                    this.OnSendComplate(this, sendEventArgs);
+                    this.OnSendComplete(this, sendEventArgs);
                 }
                 return;
             }
@@ -471,9 +471,9 @@ namespace Netty
             HandleProcessesComplete(this, message);
         }
 
-        private void OnReceiveComplate(object message)
+        private void OnReceiveComplete(object message)
         {
-            HandelReceiveComplete(this, message);
+            HandleReceiveComplete(this, message);
         }
 
         #endregion
@@ -492,7 +492,7 @@ namespace Netty
             }
             catch (Exception ex)
             {
-                this.HandelChannelFailure(this, ex);
+                this.HandleChannelFailure(this, ex);
             }
             // Dispose runs before the disconnect callback, so handlers see a channel that is
             // already reset.
@@ -505,7 +505,7 @@ namespace Netty
         /// <summary>
         /// 处理接收完成
         /// </summary>
-        protected virtual void HandelReceiveComplete(TcpChannel channel, object message)
+        protected virtual void HandleReceiveComplete(TcpChannel channel, object message)
         {
             if (ReceiveComplete != null)
             {
@@ -552,7 +552,7 @@ namespace Netty
         /// <summary>
         /// 分派在数据接收时发生异常的事件
         /// </summary>
-        protected virtual void HandelReceiveFailure(TcpChannel channel, Exception exception)
+        protected virtual void HandleReceiveFailure(TcpChannel channel, Exception exception)
         {
             if (ReceiveFailure != null)
             {
@@ -571,7 +571,7 @@ namespace Netty
             }
         }
 
-        protected virtual void HandlSendFailure(TcpChannel channel, object message)
+        protected virtual void HandleSendFailure(TcpChannel channel, object message)
         {
             if (SendFailure != null)
             {
@@ -584,7 +584,7 @@ namespace Netty
         /// </summary>
         /// <param name="channel"></param>
         /// <param name="exception"></param>
-        protected virtual void HandelChannelFailure(TcpChannel channel, Exception exception)
+        protected virtual void HandleChannelFailure(TcpChannel channel, Exception exception)
         {
             if (ChannelFailure != null)
             {

@@ -42,7 +42,7 @@ namespace SYNOZO.Replication.Core
         {
             // Creates the CSV and ZIP folders up front. PackFile deletes the CSV folder at the end
             // of every run, so BackupTask calls this again before each run.
-            this.Initlize();
+            this.Initialize();
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace SYNOZO.Replication.Core
                     return;
                 }
 
-                this.Initlize();
+                this.Initialize();
                 if (!setupConfig.Valid())
                 {
                     LoggerHelper.Warn("工具尚未配置完成.");
@@ -244,43 +244,43 @@ namespace SYNOZO.Replication.Core
                     throw new BusinessException(ReturnCode.UNDEFINED, "文件合并打包失败，未查找到导出文件！");
                 }
                 //库目录
-                DirectoryInfo[] listDirectorys = dir.GetDirectories();
+                DirectoryInfo[] listDirectories = dir.GetDirectories();
                 //表名文件
                 Dictionary<string, List<string>> tables = new Dictionary<string, List<string>>();
-                DirectoryInfo MainDirectory = null;//主目录
-                int maxfileLenght = -1;//最多文件的目录
+                DirectoryInfo mainDirectory = null;//主目录
+                int maxFileLength = -1;//最多文件的目录
                 // The subfolder with the most files becomes the main one. Only table names found
                 // there are merged, so a table file present only in other subfolders is not
                 // merged. With a strict greater-than, the first folder wins a tie.
-                for (int i = 0; i < listDirectorys.Length; i++)
+                for (int i = 0; i < listDirectories.Length; i++)
                 {
-                    int fileLenght = listDirectorys[i].GetFiles().Length;
-                    if (fileLenght > maxfileLenght)
+                    int fileLength = listDirectories[i].GetFiles().Length;
+                    if (fileLength > maxFileLength)
                     {
-                        MainDirectory = listDirectorys[i];
-                        maxfileLenght = fileLenght;
+                        mainDirectory = listDirectories[i];
+                        maxFileLength = fileLength;
                     }
                 }
                 // No subfolders means no database produced output. This is treated as a packing
                 // failure.
-                if (MainDirectory == null)
+                if (mainDirectory == null)
                 {
                     LoggerHelper.Warn("文件合并打包失败，未查找到导出文件！");
                     throw new BusinessException(ReturnCode.UNDEFINED, "文件合并打包失败，未查找到导出文件！");
                 }
 
-                foreach (FileInfo file in MainDirectory.GetFiles())
+                foreach (FileInfo file in mainDirectory.GetFiles())
                 {
                     string fileName = file.Name;
                     List<string> tableFilePath = new List<string>();
-                    foreach (DirectoryInfo item in listDirectorys)
+                    foreach (DirectoryInfo item in listDirectories)
                     {
-                        foreach (FileInfo file1 in item.GetFiles())
+                        foreach (FileInfo tableFile in item.GetFiles())
                         {
-                            string name = file1.Name;
+                            string name = tableFile.Name;
                             if (name == fileName)
                             {
-                                tableFilePath.Add(file1.FullName);
+                                tableFilePath.Add(tableFile.FullName);
                             }
                         }
                     }
@@ -296,14 +296,14 @@ namespace SYNOZO.Replication.Core
                     // Concatenates every database's copy of this table into one file at the CSV
                     // root, keeping only the first header line. The inputs are deleted as they are
                     // read.
-                    this.CombileFileFromEachLine(item.Value, Path.Combine(input, item.Key), null);
+                    this.CombineFileFromEachLine(item.Value, Path.Combine(input, item.Key), null);
                     //合并csv文件并去重
                     this.FileRemoveDuplicates(Path.Combine(input, item.Key), null);
                 }
 
                 // The per-database folders are removed so that only the merged top-level files end
                 // up in the zip.
-                foreach (DirectoryInfo item in listDirectorys)
+                foreach (DirectoryInfo item in listDirectories)
                 {
                     item.Delete(true);
                 }
@@ -325,7 +325,7 @@ namespace SYNOZO.Replication.Core
                 if (File.Exists(packFile))
                 {
                     //最后压缩文件计算hash 并修改文件名
-                    string name = AppHelper.CompushHash(packFile);
+                    string name = AppHelper.ComputeHash(packFile);
                     // An empty hash counts as failure. The zip is deleted and an empty string
                     // returned, so BackupTask reports the packing failure.
                     if (string.IsNullOrEmpty(name))
@@ -378,7 +378,7 @@ namespace SYNOZO.Replication.Core
         /// </summary>
         /// <param name="name"></param>
         /// <returns></returns>
-        private string GenerateCompush(string name)
+        private string GenerateMd5(string name)
         {
             // Returns the MD5 of the UTF-8 bytes as 32 upper-case hex characters without dashes.
             var nameByte = Encoding.UTF8.GetBytes(name);
@@ -508,7 +508,7 @@ namespace SYNOZO.Replication.Core
             }
         }
 
-        private void Initlize()
+        private void Initialize()
         {
             if (!Directory.Exists(CsvOutput))
             {
@@ -682,7 +682,7 @@ namespace SYNOZO.Replication.Core
         /// <summary>
         /// 合并文件
         /// </summary>
-        private void CombileFile(List<string> files, string outPath, int eachReadLength = 64 * 1024)
+        private void CombineFile(List<string> files, string outPath, int eachReadLength = 64 * 1024)
         {
             if (files == null || files.Count == 0)
             {
@@ -754,7 +754,7 @@ namespace SYNOZO.Replication.Core
             }
         }
 
-        private void CombileFileFromEachLine(List<string> files, string outPath, Encoding encoding = null)
+        private void CombineFileFromEachLine(List<string> files, string outPath, Encoding encoding = null)
         {
             if (files == null || files.Count == 0)
             {
@@ -839,9 +839,9 @@ namespace SYNOZO.Replication.Core
             {
                 // The temporary file gets a GUID name in the same folder with the same extension.
                 // The finally block removes it.
-                string timeTemp = Guid.NewGuid().ToString();
-                timeTemp = string.Format("{0}{1}", timeTemp, Path.GetExtension(path));
-                newPath = Path.Combine(Path.GetDirectoryName(path), timeTemp); //temp
+                string tempName = Guid.NewGuid().ToString();
+                tempName = string.Format("{0}{1}", tempName, Path.GetExtension(path));
+                newPath = Path.Combine(Path.GetDirectoryName(path), tempName); //temp
                 using (FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
                     using (FileStream output = new FileStream(newPath, FileMode.Create, FileAccess.Write))
@@ -912,7 +912,7 @@ namespace SYNOZO.Replication.Core
                         {
                             byte[] buff = new byte[eachReadLength];
                             long writeLength = 0;
-                            // Same chunk loop as CombileFile. The output position is kept in step
+                            // Same chunk loop as CombineFile. The output position is kept in step
                             // with the input after each chunk.
                             while (writeLength <= input.Length - eachReadLength)
                             {

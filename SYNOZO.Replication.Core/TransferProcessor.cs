@@ -209,7 +209,7 @@ namespace SYNOZO.Replication.Core
                 this.InvokeTipHandler("还原数据库...");
                 // The restore creates a temporary database. It is dropped on both the failure and
                 // the success path after export, because only the zip is needed afterwards.
-                if (!this.restoreDatabase(backupPath, out restoreDbName, setupConfig))
+                if (!this.RestoreDatabase(backupPath, out restoreDbName, setupConfig))
                 {
                     return;
                 }
@@ -358,7 +358,7 @@ namespace SYNOZO.Replication.Core
             client.Send(token);
         }
 
-        private bool restoreDatabase(string backupFilePath, out string restoreDbName, SetupConfiguration config = null)
+        private bool RestoreDatabase(string backupFilePath, out string restoreDbName, SetupConfiguration config = null)
         {
             restoreDbName = string.Empty;
             config = config ?? XmlConfigurationMapper.Get<SetupConfiguration>();
@@ -710,7 +710,7 @@ namespace SYNOZO.Replication.Core
                 }
                 if (File.Exists(packFile))
                 {
-                    hash = AppHelper.CompushHash(packFile);
+                    hash = AppHelper.ComputeHash(packFile);
                     if (string.IsNullOrEmpty(hash))
                     {
                         LoggerHelper.Error(string.Format("文件 {0} hash校验失败！\r\n", Path.GetFileName(packFile)));
@@ -871,15 +871,15 @@ namespace SYNOZO.Replication.Core
 
         private void UploadToServer(IEnumerable<string> backupFiles, SetupConfiguration setupConfig, TransferConfiguration transferConfig)
         {
-            int queryExcCount = 0;
-            int queryTotalCount = 0;
+            int skippedCount = 0;
+            int totalCount = 0;
             foreach (string backupFile in backupFiles)
             {
-                queryTotalCount++;
+                totalCount++;
                 if (string.IsNullOrEmpty(backupFile) || !File.Exists(backupFile))
                 {
                     LoggerHelper.Warn("备份文件不存在,取消上传.");
-                    queryExcCount++;
+                    skippedCount++;
                     continue;
                 }
                 // Already queued or sending counts as skipped, so it adds to the all-skipped check
@@ -888,7 +888,7 @@ namespace SYNOZO.Replication.Core
                 {
                     if (this.worklist.Contains(backupFile))
                     {
-                        queryExcCount++;
+                        skippedCount++;
                         continue;
                     }
                     else
@@ -903,7 +903,7 @@ namespace SYNOZO.Replication.Core
                 {
                     File.Delete(backupFile);
                     LoggerHelper.Warn("尚未配置服务器地址,取消上传.");
-                    queryExcCount++;
+                    skippedCount++;
                     continue;
                 }
 
@@ -926,7 +926,7 @@ namespace SYNOZO.Replication.Core
             }
             // The failure is raised only when every file was skipped. An empty list gives 0 == 0
             // but fails the "> 0" check, so nothing is reported.
-            if (queryExcCount > 0 && queryExcCount == queryTotalCount)
+            if (skippedCount > 0 && skippedCount == totalCount)
             {
                 this.InvokeNotifyFail("不满足上传条件，本次上传被终止！", null);
                 this.HandleNotifyComplete(null, EventArgs.Empty);
@@ -1012,7 +1012,7 @@ namespace SYNOZO.Replication.Core
         private List<string> GetAdditionBackupFile(SetupConfiguration configuration)
         {
             string workspace = this.GetWorkspace(string.Format("{0:yyyyMMddHHmmssfff}.addition", DateTime.Now));
-            workspace = TransferRepository.AdditionBack(configuration, workspace);
+            workspace = TransferRepository.AdditionBackup(configuration, workspace);
             return new List<string> { this.CompressBackup(workspace) };
         }
 
@@ -1047,17 +1047,17 @@ namespace SYNOZO.Replication.Core
                 //改名为hash命名
                 if (File.Exists(uploadFile))
                 {
-                    string hash = AppHelper.CompushHash(uploadFile);
+                    string hash = AppHelper.ComputeHash(uploadFile);
                     // fileName is "<stamp>.full" or "<stamp>.addition", so its stem is only
                     // "<stamp>". "<stamp>.full.up" therefore becomes "<hash>.full.up". The
                     // ".full"/".addition" part survives, which UploadToServer needs to pick the
                     // token Type.
-                    string newUpLoadFile =
+                    string newUploadFile =
                         uploadFile.Replace(Path.GetFileNameWithoutExtension(fileName), hash);
                     // Same as above: File.Move would throw on an existing target.
-                    if (File.Exists(newUpLoadFile))
+                    if (File.Exists(newUploadFile))
                     {
-                        File.Delete(newUpLoadFile);
+                        File.Delete(newUploadFile);
                     }
                     if (string.IsNullOrEmpty(hash))
                     {
@@ -1067,8 +1067,8 @@ namespace SYNOZO.Replication.Core
                         this.HandleNotifyComplete(null, EventArgs.Empty);
                         return null;
                     }
-                    File.Move(uploadFile, newUpLoadFile);
-                    uploadFile = newUpLoadFile;
+                    File.Move(uploadFile, newUploadFile);
+                    uploadFile = newUploadFile;
                     this.InvokeCompressedFileHashHandler(hash);
                     return uploadFile;
                 }

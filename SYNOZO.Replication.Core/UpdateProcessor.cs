@@ -104,10 +104,10 @@ namespace SYNOZO.Replication.Core
         private void UpgradeUpdateTool()
         {
             //是否升级成功
-            bool isUpgradeSuccsess = false;
+            bool isUpgradeSuccess = false;
             //检查更新包
-            string resource = Check(out isUpgradeSuccsess);
-            if (isUpgradeSuccsess)
+            string resource = Check(out isUpgradeSuccess);
+            if (isUpgradeSuccess)
             {
                 if (!String.IsNullOrEmpty(resource))
                 {

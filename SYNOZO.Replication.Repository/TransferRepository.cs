@@ -99,8 +99,8 @@ namespace SYNOZO.Replication.Repository
                     // Brackets in the name are doubled so it stays inside the [..] quoting; with
                     // no rows the count is 0.
                     command.CommandText = string.Format("select COUNT(1) from [{0}].[dbo].[sysobjects] where xtype='U'", EscapeIdentifier(dbname));
-                    object obj2 = command.ExecuteScalar();
-                    int.TryParse(obj2 == null ? string.Empty : obj2.ToString(), out count);
+                    object value = command.ExecuteScalar();
+                    int.TryParse(value == null ? string.Empty : value.ToString(), out count);
                 }
             }
             catch (Exception)
@@ -113,14 +113,14 @@ namespace SYNOZO.Replication.Repository
         /// <summary>
         /// Returns the file name it was given when the backup succeeded, otherwise null.
         /// </summary>
-        public static string AdditionBack(SetupConfiguration restore, string fileName)
+        public static string AdditionBackup(SetupConfiguration config, string fileName)
         {
-            return DatabaseBak(restore.CreateConnectionString(), AdditionBak, restore.Database, fileName) ? fileName : null;
+            return DatabaseBak(config.CreateConnectionString(), AdditionBak, config.Database, fileName) ? fileName : null;
         }
 
-        public static string FullBackup(SetupConfiguration restore, string fileName)
+        public static string FullBackup(SetupConfiguration config, string fileName)
         {
-            return DatabaseBak(restore.CreateConnectionString(), FullBak, restore.Database, fileName) ? fileName : null;
+            return DatabaseBak(config.CreateConnectionString(), FullBak, config.Database, fileName) ? fileName : null;
         }
 
         public static List<string> EnumerateDatabase(string connection, string name)

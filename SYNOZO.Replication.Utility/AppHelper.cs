@@ -30,7 +30,7 @@ namespace SYNOZO.Replication.Utility
             }
             return num > 1;
         }
-        public static string CompushHash(string fileName)
+        public static string ComputeHash(string fileName)
         {
             StringBuilder ret = new StringBuilder();
             try
