@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using System.Net;
-using System.Security.Cryptography;
 using Netty.Delegate;
 
 namespace Netty.Chunk
@@ -263,7 +261,7 @@ namespace Netty.Chunk
 			var data = chunk.GetPackage(null);
 			try
 			{
-				base.SendAsync((object)data);
+				base.SendAsync(data);
 			}
 			catch (Exception ex)
 			{

@@ -5,8 +5,6 @@ namespace Netty
     using System.Net.Sockets;
     using System.Threading;
     using Netty.Buffers;
-    using Netty.Delegate;
-    using System.Security.Cryptography;
 
     using Netty.Protocol;
 

@@ -5,7 +5,6 @@ namespace Netty
     using System.Net.Sockets;
     using System.Collections.Generic;
     using Netty.Buffers;
-    using Netty.Delegate;
     using Netty.Configuration;
 
     using Netty.Protocol;

@@ -276,7 +276,7 @@ namespace Netty
             {
                 try
                 {
-                    System.IDisposable disposer = ChannelData as System.IDisposable;
+                    IDisposable disposer = ChannelData as IDisposable;
                     if (disposer != null)
                     {
                         disposer.Dispose();

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using SYNOZO.Replication.Utility;
 using System.Xml.Serialization;

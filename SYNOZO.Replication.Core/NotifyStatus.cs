@@ -1,8 +1,3 @@
-using SYNOZO.Replication.Utility;
-using System.Data.SQLite;
-using ICSharpCode.SharpZipLib.Zip;
-using System.Data.SqlClient;
-
 namespace SYNOZO.Replication.Core
 {
     public enum NotifyStatus

@@ -457,7 +457,7 @@ namespace SYNOZO.Replication.Core
                 // FileMode.Create truncates any file left from an earlier export.
                 using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.Write))
                 {
-                    using (StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.UTF8))
+                    using (StreamWriter sw = new StreamWriter(fs, Encoding.UTF8))
                     {
                         string tmpstr = "";
 
@@ -465,7 +465,7 @@ namespace SYNOZO.Replication.Core
                         {
                             // The header row joins column names with commas and applies no
                             // escaping.
-                            tmpstr += dt.Columns[i].ColumnName.ToString();
+                            tmpstr += dt.Columns[i].ColumnName;
                             if (i < dt.Columns.Count - 1)
                             {
                                 tmpstr += ",";

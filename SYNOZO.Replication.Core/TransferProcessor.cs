@@ -14,7 +14,6 @@ using Netty.Delegate;
 using SYNOZO.Replication.Repository;
 using SYNOZO.Replication.Resource;
 using SYNOZO.Replication.Utility;
-using ICSharpCode.SharpZipLib.Zip;
 using ZipFile = ICSharpCode.SharpZipLib.Zip.ZipFile;
 using SYNOZO.Replication.Resource.Model;
 
@@ -65,13 +64,13 @@ namespace SYNOZO.Replication.Core
             }
         }
 
-        public System.EventHandler NotifyComplete { get; set; }
+        public EventHandler NotifyComplete { get; set; }
 
         public Action<string> CompressedFileHashHandler { get; set; }
 
         public Action<string> TipHandler { get; set; }
 
-        public System.EventHandler NotifyFail { get; set; }
+        public EventHandler NotifyFail { get; set; }
 
         public ProcessNotifyHandler ProcessNotify { get; set; }
 
@@ -103,7 +102,7 @@ namespace SYNOZO.Replication.Core
                 SetupConfiguration setupConfig = XmlConfigurationMapper.Get<SetupConfiguration>();
                 TransferConfiguration transferConfig = XmlConfigurationMapper.Get<TransferConfiguration>();
                 this.InvokeTipHandler("正在拷贝文件...");
-                if (string.IsNullOrEmpty(sourceFile) || !System.IO.File.Exists(sourceFile))
+                if (string.IsNullOrEmpty(sourceFile) || !File.Exists(sourceFile))
                 {
                     this.InvokeNotifyFail(string.Format("文件[{0}]不存在或已删除！", sourceFile), null);
                     this.HandleNotifyComplete(null, EventArgs.Empty);
@@ -169,13 +168,13 @@ namespace SYNOZO.Replication.Core
                 return;
             }
             //CY目录下为SQLite
-            if (!string.IsNullOrEmpty(setupConfig.Version) && setupConfig.Version.ToLower(System.Globalization.CultureInfo.InvariantCulture).Equals("cy"))
+            if (!string.IsNullOrEmpty(setupConfig.Version) && setupConfig.Version.ToLower(CultureInfo.InvariantCulture).Equals("cy"))
             {
                 this.InvokeTipHandler("连接SQLite数据库...");
                 // GenerateFiles passes SqliteDbPath as the "connection" for the CY branch, so it
                 // must point at this file before ExportCsv runs.
                 setupConfig.SqliteDbPath = backupPath;
-                SQLiteHelper sqlHelper = SYNOZO.Replication.Manual.Common.SQLiteHelper.CreateInstance(backupPath, null);
+                SQLiteHelper sqlHelper = SQLiteHelper.CreateInstance(backupPath, null);
                 if (sqlHelper.ConnValid())
                 {
                     this.InvokeTipHandler("导出数据...");
@@ -238,7 +237,7 @@ namespace SYNOZO.Replication.Core
 
         private bool DeleteDatabase(string dbName)
         {
-            string connection = SYNOZO.Replication.Configuration.SetupConfiguration.CreateConnection(0);
+            string connection = SetupConfiguration.CreateConnection(0);
             using (SqlConnection conn = new SqlConnection(connection))
             {
                 SqlCommand command = conn.CreateCommand();
@@ -260,8 +259,8 @@ namespace SYNOZO.Replication.Core
                                                       "     END SET @CMD='DROP DATABASE '+QUOTENAME(@database) " +
                                                      "  EXEC(@CMD) " +
                                                   " END ";
-                command.CommandType = System.Data.CommandType.Text;
-                command.Parameters.Add("@database", System.Data.SqlDbType.NVarChar).Value = dbName;
+                command.CommandType = CommandType.Text;
+                command.Parameters.Add("@database", SqlDbType.NVarChar).Value = dbName;
                 try
                 {
                     conn.Open();
@@ -276,7 +275,7 @@ namespace SYNOZO.Replication.Core
                 }
                 finally
                 {
-                    if (conn.State == System.Data.ConnectionState.Open)
+                    if (conn.State == ConnectionState.Open)
                     {
                         conn.Close();
                     }
@@ -378,13 +377,13 @@ namespace SYNOZO.Replication.Core
                 SqlCommand command = conn.CreateCommand();
                 command.CommandTimeout = (int)TimeSpan.FromMinutes(30).TotalSeconds;
                 command.CommandText = "UP_EC_RestoreDatabase";
-                command.CommandType = System.Data.CommandType.StoredProcedure;
-                command.Parameters.Add("@dbname", System.Data.SqlDbType.NVarChar).Value = dbName;
+                command.CommandType = CommandType.StoredProcedure;
+                command.Parameters.Add("@dbname", SqlDbType.NVarChar).Value = dbName;
                 // The stored procedure takes the folder and the file name as separate arguments.
-                command.Parameters.Add("@backpath", System.Data.SqlDbType.NVarChar).Value = Path.GetDirectoryName(backupFilePath);
-                command.Parameters.Add("@backFile", System.Data.SqlDbType.NVarChar).Value = Path.GetFileName(backupFilePath);
-                command.Parameters.Add("@fullback", System.Data.SqlDbType.NVarChar).Value = string.Empty;
-                command.Parameters.Add("@restoretype", System.Data.SqlDbType.NVarChar).Value = "full";
+                command.Parameters.Add("@backpath", SqlDbType.NVarChar).Value = Path.GetDirectoryName(backupFilePath);
+                command.Parameters.Add("@backFile", SqlDbType.NVarChar).Value = Path.GetFileName(backupFilePath);
+                command.Parameters.Add("@fullback", SqlDbType.NVarChar).Value = string.Empty;
+                command.Parameters.Add("@restoretype", SqlDbType.NVarChar).Value = "full";
                 try
                 {
                     conn.Open();
@@ -411,7 +410,7 @@ namespace SYNOZO.Replication.Core
                 }
                 finally
                 {
-                    if (conn.State == System.Data.ConnectionState.Open)
+                    if (conn.State == ConnectionState.Open)
                     {
                         conn.Close();
                     }
@@ -608,7 +607,7 @@ namespace SYNOZO.Replication.Core
         {
             try
             {
-                SQLiteHelper sqlHelper = SYNOZO.Replication.Manual.Common.SQLiteHelper.CreateInstance(filePath, null);
+                SQLiteHelper sqlHelper = SQLiteHelper.CreateInstance(filePath, null);
                 DataSet dataSet = sqlHelper.Query(commandText, "tb", (int)TimeSpan.FromMinutes(5).TotalSeconds);
                 // A query with no result table is treated as a failure, just like an exception.
                 if (dataSet == null || dataSet.Tables.Count == 0)
@@ -630,7 +629,7 @@ namespace SYNOZO.Replication.Core
         {
             try
             {
-                using (FileStream fileStream = new FileStream(fileName, FileMode.Create, System.IO.FileAccess.Write))
+                using (FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
                 {
                     using (StreamWriter streamWriter =
                         new StreamWriter(fileStream, System.Text.Encoding.UTF8))
@@ -639,7 +638,7 @@ namespace SYNOZO.Replication.Core
                         //写出列名称
                         for (int i = 0; i < dt.Columns.Count; i++)
                         {
-                            data += dt.Columns[i].ColumnName.ToString();
+                            data += dt.Columns[i].ColumnName;
                             if (i < dt.Columns.Count - 1)
                             {
                                 data += ",";
@@ -1028,14 +1027,14 @@ namespace SYNOZO.Replication.Core
             string uploadFile = string.Format("{0}.up", fileName);
             try
             {
-                using (FileStream source = new FileStream(fileName, FileMode.Open, System.IO.FileAccess.Read))
+                using (FileStream source = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
-                    using (FileStream dest = new FileStream(uploadFile, FileMode.Create, System.IO.FileAccess.Write))
+                    using (FileStream dest = new FileStream(uploadFile, FileMode.Create, FileAccess.Write))
                     {
                         // The streams are closed before hashing, because the deflate stream writes
                         // its final block on dispose. Hashing earlier would cover an incomplete
                         // file.
-                        using (DeflateStream zipstream = new DeflateStream(dest, System.IO.Compression.CompressionMode.Compress))
+                        using (DeflateStream zipstream = new DeflateStream(dest, CompressionMode.Compress))
                         {
                             this.CopyTo(source, zipstream);
                         }

@@ -1,5 +1,3 @@
-using System;
-
 namespace Netty.Buffers
 {
     /// <summary>
