@@ -239,8 +239,7 @@ namespace Netty
             }
             catch (SocketException ex)
             {
-                // 10035 == WSAEWOULDBLOCK
-                if (ex.NativeErrorCode.Equals(10035))
+                if (ex.NativeErrorCode.Equals((int)SocketError.WouldBlock))
                 {
                     return true;
                 }

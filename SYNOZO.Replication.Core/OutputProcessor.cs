@@ -14,6 +14,7 @@ namespace SYNOZO.Replication.Core
     using Netty.Delegate;
     using SYNOZO.Replication.Repository;
     using SYNOZO.Replication.Resource;
+    using SYNOZO.Replication.Resource.Model;
     using SYNOZO.Replication.Utility;
     using System.Data.SqlClient;
 
@@ -593,7 +594,7 @@ namespace SYNOZO.Replication.Core
                 // Each file gets its own ChunkClient, so files are sent one after another only as
                 // far as Send blocks. Type "full" marks a full export.
                 UserToken userToken = new UserToken(zipFilePath, transferConfig.Host);
-                userToken.SourceType = 1;
+                userToken.SourceType = (int)DataSrcType.Schedule;
                 userToken.Company = setupConfig.Company;
                 userToken.Mobile = setupConfig.Mobile;
                 userToken.Database = setupConfig.Database;
