@@ -28,7 +28,7 @@ namespace SYNOZO.Replication.Core
         /// <summary>创建锁, 线程安全 </summary>
         private static object lockObject = new object();
         private static OutputProcessor instance;
-        private static readonly string ResourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Configuration//Command.res");
+        private static readonly string ResourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Configuration/Command.res");
         private static readonly string CsvOutput = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSV");
         private static readonly string ZipOutput = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZIP");
         private static readonly string NotifyUrl = "http://rep.example/api/notify/call?company={0}&status={1}";
@@ -68,10 +68,7 @@ namespace SYNOZO.Replication.Core
                 {
                     if (instance == null)
                     {
-                        lock (lockObject)
-                        {
-                            instance = new OutputProcessor();
-                        }
+                        instance = new OutputProcessor();
                     }
                 }
 

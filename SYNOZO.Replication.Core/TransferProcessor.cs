@@ -29,7 +29,7 @@ namespace SYNOZO.Replication.Core
     {
         private static object lockObject = new object();
 
-        private static readonly string ResourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Configuration//Command.res");
+        private static readonly string ResourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Configuration/Command.res");
 
         private static readonly string CsvOutput = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSV");
 
@@ -53,10 +53,7 @@ namespace SYNOZO.Replication.Core
                 {
                     if (instance == null)
                     {
-                        lock (lockObject)
-                        {
-                            instance = new TransferProcessor();
-                        }
+                        instance = new TransferProcessor();
                     }
                 }
 

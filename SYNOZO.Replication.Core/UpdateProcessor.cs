@@ -49,10 +49,7 @@ namespace SYNOZO.Replication.Core
                 {
                     if (instance == null)
                     {
-                        lock (lockObject)
-                        {
-                            instance = new UpdateProcessor();
-                        }
+                        instance = new UpdateProcessor();
                     }
                 }
                 return instance;
